@@ -1,0 +1,27 @@
+using System.Runtime.CompilerServices;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TalroVia.Onboard.Tests;
+
+/// <summary>Points the per-user folders at a temporary folder before any test runs.</summary>
+internal static class TestEnvironment
+{
+    public static string Root { get; } = Path.Combine(Path.GetTempPath(), "talrovia-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
+        Environment.SetEnvironmentVariable("HOME", Root);
+    }
+
+    /// <summary>A fresh empty folder under the test root.</summary>
+    public static string NewDir()
+    {
+        var dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+}
