@@ -109,7 +109,7 @@ public abstract class StepViewModelBase : ObservableObject
     /// The kind is set before the message, so a binding that reacts to the message already sees the
     /// matching kind.
     /// </summary>
-    protected void SetStatus(CheckStatus kind, string? message)
+    protected void SetStatus(CheckStatus kind, string? message = null)
     {
         StatusKind = kind;
         StatusMessage = message;

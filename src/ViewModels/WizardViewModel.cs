@@ -98,9 +98,9 @@ namespace TalroVia.Onboard.App.ViewModels
         private void UpdateStepStates()
         {
             for (var i = 0; i < _steps.Count; i++)
-                _steps[i].StepState = i < _index ? StepState.Complete
+                _steps[i].StepState = i < _index ? StepState.Done
                     : i == _index ? StepState.Active
-                    : StepState.Pending;
+                    : StepState.Upcoming;
         }
     }
 }

@@ -12,7 +12,8 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        // LocalApplicationData resolves to XDG_DATA_HOME only when that folder exists.
+        Directory.CreateDirectory(Path.Combine(Root, "local"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
         Environment.SetEnvironmentVariable("HOME", Root);
     }
