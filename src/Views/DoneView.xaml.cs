@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using TalroVia.Onboard.Core.Models;
-using TalroVia.Onboard.Core.Setup;
 using TalroVia.Onboard.Core.Sync;
 
 namespace TalroVia.Onboard.App.Views;

@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using TalroVia.Onboard.App.ViewModels;
 using TalroVia.Onboard.Core.Models;
-using TalroVia.Onboard.Core.Sql;
-using TalroVia.Onboard.Core.Workflows;
 
 namespace TalroVia.Onboard.App.Views;
 
