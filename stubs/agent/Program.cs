@@ -3,8 +3,11 @@
 // parses. It syncs every syncIntervalMin minutes (default 5) or when the line "sync" arrives on its
 // input, and ends when its input closes. A connector without credentials is reported as
 // "status NeedsManual"; for Eaglesoft it opens the ODBC data source to tell a reachable database
-// from "error connection". Its "sync" reads nothing and sends nothing.
+// from "error connection". It asks the server (whoami, with its token) whether the practice's data
+// came from a different database, and then reports "status Paused" instead of syncing. Its "sync"
+// reads nothing and sends nothing.
 using System.Data.Odbc;
+using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
 
 var configDir = args.SkipWhile(a => a != "--config").Skip(1).FirstOrDefault() ?? "config";
@@ -48,6 +51,10 @@ while (!inputClosed)
     {
         Console.WriteLine("status NeedsManual " + missing);
     }
+    else if (DatabaseMismatch(config, auth))
+    {
+        Console.WriteLine("status Paused This computer's database doesn't match your TalroVia practice.");
+    }
     else
     {
         Console.WriteLine("status Connecting");
@@ -76,6 +83,22 @@ JsonObject Load(string file)
 }
 
 static string? Text(JsonObject obj, string key) => obj[key]?.ToString() is { Length: > 0 } s ? s : null;
+
+static bool DatabaseMismatch(JsonObject config, JsonObject auth)
+{
+    if (Text(config, "apiUrl") is not { } api || Text(auth, "agentToken") is not { } token) return false;
+    try
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var whoami = JsonNode.Parse(http.GetStringAsync(api.TrimEnd('/') + "/agent/v1/whoami").Result);
+        return whoami?["databaseMismatch"]?.GetValue<bool>() == true;
+    }
+    catch (Exception)
+    {
+        return false;
+    }
+}
 
 static string? OpenDsn(JsonObject connection, JsonObject auth)
 {

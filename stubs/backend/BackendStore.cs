@@ -19,6 +19,8 @@ public sealed class BackendStore
         public string? Password { get; init; }
         /// <summary>The code this practice was last activated with.</summary>
         public string? Code { get; set; }
+        /// <summary>The practice's data arrived from a different database; its agents pause until the owner rebinds.</summary>
+        public bool DatabaseMismatch { get; set; }
     }
 
     public sealed class IssuedCode

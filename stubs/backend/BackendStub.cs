@@ -159,6 +159,7 @@ public static class BackendStub
                 var practice = store.PracticeByEmail(req.Email);
                 if (practice?.Password is null || practice.Password != req.Password)
                     return Reject(new AgentRebindResponse { Error = "That password doesn't match your TalroVia dashboard." }, 401);
+                practice.DatabaseMismatch = false;
                 return Results.Json(new AgentRebindResponse { Ok = true });
             }
         });
@@ -170,7 +171,7 @@ public static class BackendStub
                 var practice = store.PracticeByToken(Bearer(http));
                 return practice is null
                     ? Results.Unauthorized()
-                    : Results.Json(new { practiceName = practice.Name, codePrefix = practice.Code is null ? null : Hashing.MaskCode(practice.Code) });
+                    : Results.Json(new { practiceName = practice.Name, codePrefix = practice.Code is null ? null : Hashing.MaskCode(practice.Code), practice.DatabaseMismatch });
             }
         });
 
