@@ -1,20 +1,14 @@
-using System.Text.Json.Nodes;
 using TalroVia.Onboard.Core.Logging;
 using TalroVia.Onboard.Core.Models;
 using TalroVia.Onboard.Core.Provisioning;
 using TalroVia.Onboard.Core.Sync;
 using Xunit;
+using static TalroVia.Onboard.Tests.TestEnvironment;
 
 namespace TalroVia.Onboard.Tests;
 
 public class AgentConfigWriterTests
 {
-    private static JsonObject Read(string dir, string file) =>
-        (JsonObject)JsonNode.Parse(File.ReadAllText(Path.Combine(dir, file)))!;
-
-    private static string? At(string dir, string file, string path) =>
-        path.Split('.').Aggregate((JsonNode?)Read(dir, file), (n, k) => n?[k])?.ToString();
-
     [Fact]
     public void Each_write_changes_its_own_keys_and_keeps_the_rest()
     {
@@ -30,33 +24,33 @@ public class AgentConfigWriterTests
         writer.WriteVyneCreds("front desk", "vyne-secret", dir);
         writer.WriteSyncInterval(15, dir);
 
-        Assert.Equal("debug", At(dir, "config.json", "logLevel"));
-        Assert.Equal("https://api.two.test", At(dir, "config.json", "apiUrl"));
-        Assert.Equal("practice-9", At(dir, "config.json", "practiceId"));
-        Assert.Equal("eaglesoft", At(dir, "config.json", "connector"));
-        Assert.Equal("15", At(dir, "config.json", "syncIntervalMin"));
-        Assert.Equal("token-2", At(dir, "auth.json", "agentToken"));
-        Assert.Equal("reader", At(dir, "auth.json", "user"));
-        Assert.Equal("db-secret", At(dir, "auth.json", "password"));
-        Assert.Equal("front desk", At(dir, "auth.json", "vynePortal.username"));
-        Assert.Equal("vyne-secret", At(dir, "auth.json", "vynePortal.password"));
-        Assert.Equal("Eaglesoft DSN 2", At(dir, "connection.json", "dsn"));
-        Assert.Equal("/opt/sqlanywhere/dbisqlc", At(dir, "connection.json", "dbisqlcPath"));
+        Assert.Equal("debug", JsonAt(dir, "config.json", "logLevel"));
+        Assert.Equal("https://api.two.test", JsonAt(dir, "config.json", "apiUrl"));
+        Assert.Equal("practice-9", JsonAt(dir, "config.json", "practiceId"));
+        Assert.Equal("eaglesoft", JsonAt(dir, "config.json", "connector"));
+        Assert.Equal("15", JsonAt(dir, "config.json", "syncIntervalMin"));
+        Assert.Equal("token-2", JsonAt(dir, "auth.json", "agentToken"));
+        Assert.Equal("reader", JsonAt(dir, "auth.json", "user"));
+        Assert.Equal("db-secret", JsonAt(dir, "auth.json", "password"));
+        Assert.Equal("front desk", JsonAt(dir, "auth.json", "vynePortal.username"));
+        Assert.Equal("vyne-secret", JsonAt(dir, "auth.json", "vynePortal.password"));
+        Assert.Equal("Eaglesoft DSN 2", JsonAt(dir, "connection.json", "dsn"));
+        Assert.Equal("/opt/sqlanywhere/dbisqlc", JsonAt(dir, "connection.json", "dbisqlcPath"));
 
         writer.WriteVyneCreds("", "", dir);
         writer.WriteOpenDentalKey("customer-key", null, dir);
-        Assert.Equal("opendental", At(dir, "config.json", "connector"));
+        Assert.Equal("opendental", JsonAt(dir, "config.json", "connector"));
         writer.WriteAscendCreds("org-1", "loc-2", "ascend-key", dir);
-        Assert.Equal("dentrix-ascend", At(dir, "config.json", "connector"));
+        Assert.Equal("dentrix-ascend", JsonAt(dir, "config.json", "connector"));
         writer.WriteDentrixDesktop(dir);
 
-        Assert.Null(Read(dir, "auth.json")["vynePortal"]);
-        Assert.Equal("db-secret", At(dir, "auth.json", "password"));
-        Assert.Equal("customer-key", At(dir, "auth.json", "openDental.customerKey"));
-        Assert.Equal("loc-2", At(dir, "auth.json", "dentrixAscend.locationId"));
-        Assert.Equal("ascend-key", At(dir, "auth.json", "dentrixAscend.apiKey"));
-        Assert.Equal("dentrix", At(dir, "config.json", "connector"));
-        Assert.Equal("15", At(dir, "config.json", "syncIntervalMin"));
+        Assert.Null(JsonAt(dir, "auth.json", "vynePortal"));
+        Assert.Equal("db-secret", JsonAt(dir, "auth.json", "password"));
+        Assert.Equal("customer-key", JsonAt(dir, "auth.json", "openDental.customerKey"));
+        Assert.Equal("loc-2", JsonAt(dir, "auth.json", "dentrixAscend.locationId"));
+        Assert.Equal("ascend-key", JsonAt(dir, "auth.json", "dentrixAscend.apiKey"));
+        Assert.Equal("dentrix", JsonAt(dir, "config.json", "connector"));
+        Assert.Equal("15", JsonAt(dir, "config.json", "syncIntervalMin"));
     }
 
     [Fact]
@@ -83,6 +77,6 @@ public class AgentConfigWriterTests
         var again = ExistingAgentConfig.Find(dir);
         Assert.NotNull(again);
         Assert.Equal((null, "practice-server", 2638, null, "old-secret"), (again.Dsn, again.Host, again.DbPort, again.DbisqlcPath, again.DbPassword));
-        Assert.Equal("eaglesoft", At(dir, "config.json", "connector"));
+        Assert.Equal("eaglesoft", JsonAt(dir, "config.json", "connector"));
     }
 }

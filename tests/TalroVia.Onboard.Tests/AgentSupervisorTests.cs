@@ -7,15 +7,8 @@ namespace TalroVia.Onboard.Tests;
 
 public class AgentSupervisorTests
 {
-    private static void WaitFor(Func<bool> condition, string what)
-    {
-        var until = DateTime.UtcNow.AddSeconds(30);
-        while (!condition() && DateTime.UtcNow < until) Thread.Sleep(50);
-        Assert.True(condition(), "timed out waiting for " + what);
-    }
-
     [Fact]
-    public void Follows_the_agent_through_setup_syncs_an_update_pause_a_connection_failure_and_stop()
+    public async Task Follows_the_agent_through_setup_syncs_an_update_pause_a_connection_failure_and_stop()
     {
         var paths = AgentInstall.Into(TestEnvironment.NewDir(), "2.1.0");
         var writer = new AgentConfigWriter(new NullOnboardLogger());
@@ -29,12 +22,12 @@ public class AgentSupervisorTests
         try
         {
             supervisor.Start();
-            WaitFor(() => supervisor.Status == SyncStatus.NeedsManual, "needs connection");
+            await AppHarness.Until(() => supervisor.Status == SyncStatus.NeedsManual, seconds: 30);
             Assert.Contains("Open Dental", supervisor.DetailMessage);
 
             writer.WriteDentrixDesktop(paths.ConfigDir);
             supervisor.Restart();
-            WaitFor(() => supervisor.Status == SyncStatus.Synced, "first sync");
+            await AppHarness.Until(() => supervisor.Status == SyncStatus.Synced, seconds: 30);
             var first = supervisor.LastSyncUtc;
             Assert.NotNull(first);
             Assert.Equal("2.1.0", supervisor.PayloadVersion);
@@ -45,14 +38,14 @@ public class AgentSupervisorTests
             // The interval is an hour, so only SyncNow brings the next sync.
             writer.WriteVyneCreds("front desk", "vyne-pw", paths.ConfigDir);
             supervisor.SyncNow();
-            WaitFor(() => supervisor.LastSyncUtc > first, "sync now");
+            await AppHarness.Until(() => supervisor.LastSyncUtc > first, seconds: 30);
             Assert.Equal(VyneStatus.Connected, supervisor.Vyne);
 
             supervisor.BeginUpdate("Updating the sync engine.");
             supervisor.ReportUpdateProgress(0.4, "Downloading…");
             var second = supervisor.LastSyncUtc;
             supervisor.SyncNow();
-            WaitFor(() => supervisor.LastSyncUtc > second, "sync while updating");
+            await AppHarness.Until(() => supervisor.LastSyncUtc > second, seconds: 30);
             Assert.Equal(SyncStatus.Updating, supervisor.Status);
             Assert.Equal("Updating the sync engine.", supervisor.DetailMessage);
             Assert.Equal(0.4, supervisor.UpdateProgress);
@@ -62,7 +55,7 @@ public class AgentSupervisorTests
 
             writer.WriteConnection("Eaglesoft Missing", null, "dba", "db-pw", paths.ConfigDir);
             supervisor.Restart();
-            WaitFor(() => failures > 0, "connection failure");
+            await AppHarness.Until(() => failures > 0, seconds: 30);
             Assert.Equal(SyncStatus.Reconnecting, supervisor.Status);
             Assert.Contains("not found", supervisor.TechnicalDetail);
 

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -25,4 +26,8 @@ internal static class TestEnvironment
         Directory.CreateDirectory(dir);
         return dir;
     }
+
+    /// <summary>A JSON file's value at a dotted path ("vynePortal.username") as text; null when absent.</summary>
+    public static string? JsonAt(string dir, string file, string path) =>
+        path.Split('.').Aggregate(JsonNode.Parse(File.ReadAllText(Path.Combine(dir, file))), (n, k) => n?[k])?.ToString();
 }

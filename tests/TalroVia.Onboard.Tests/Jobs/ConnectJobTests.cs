@@ -1,18 +1,15 @@
-using System.Text.Json.Nodes;
 using TalroVia.Onboard.App.ViewModels;
 using TalroVia.Onboard.Core.Logging;
 using TalroVia.Onboard.Core.Provisioning;
 using TalroVia.Onboard.Core.Sync;
 using Xunit;
 using static TalroVia.Onboard.Tests.AppHarness;
+using static TalroVia.Onboard.Tests.TestEnvironment;
 
 namespace TalroVia.Onboard.Tests.Jobs;
 
 public class ConnectJobTests
 {
-    private static string? At(AppHarness app, string file, string path) =>
-        path.Split('.').Aggregate(JsonNode.Parse(File.ReadAllText(Path.Combine(app.ConfigDir, file))), (n, k) => n?[k])?.ToString();
-
     /// <summary>Leaves the wizard as signup and login do, for the chosen practice software.</summary>
     private static T Connect<T>(AppHarness app, string pms, string step) where T : StepViewModelBase
     {
@@ -63,10 +60,10 @@ public class ConnectJobTests
 
             db.UseExistingCommand.Execute(null);
             await Until(() => app.Step == "sync");
-            Assert.Equal("old-secret", At(app, "auth.json", "password"));
-            Assert.Equal("Eaglesoft Test", At(app, "connection.json", "dsn"));
-            Assert.Equal("/old/sqlanywhere/dbisqlc", At(app, "connection.json", "dbisqlcPath"));
-            Assert.Equal("eaglesoft", At(app, "config.json", "connector"));
+            Assert.Equal("old-secret", JsonAt(app.ConfigDir, "auth.json", "password"));
+            Assert.Equal("Eaglesoft Test", JsonAt(app.ConfigDir, "connection.json", "dsn"));
+            Assert.Equal("/old/sqlanywhere/dbisqlc", JsonAt(app.ConfigDir, "connection.json", "dbisqlcPath"));
+            Assert.Equal("eaglesoft", JsonAt(app.ConfigDir, "config.json", "connector"));
             await Synced(app);
 
             app.Wizard.GoToKey("connect-db");
@@ -74,7 +71,7 @@ public class ConnectJobTests
             db.DbUsername = "  reader ";
             db.DbPassword = "new-secret";
             await Press(db, () => app.Step == "sync");
-            Assert.Equal(("reader", "new-secret"), (At(app, "auth.json", "user"), At(app, "auth.json", "password")));
+            Assert.Equal(("reader", "new-secret"), (JsonAt(app.ConfigDir, "auth.json", "user"), JsonAt(app.ConfigDir, "auth.json", "password")));
             Assert.Equal("", db.DbPassword);
             await Synced(app);
 
@@ -86,7 +83,7 @@ public class ConnectJobTests
             new AgentConfigWriter(new NullOnboardLogger()).WriteConnectionFull(cfg.Target, cfg.Dsn, cfg.Server, cfg.Database,
                 cfg.Host, cfg.DbPort, cfg.DbisqlcPath, cfg.DbUser, cfg.DbPassword, app.Ctx.AgentConfigDir);
             app.Supervisor.Restart();
-            Assert.Equal(("dba", "browsed-secret"), (At(app, "auth.json", "user"), At(app, "auth.json", "password")));
+            Assert.Equal(("dba", "browsed-secret"), (JsonAt(app.ConfigDir, "auth.json", "user"), JsonAt(app.ConfigDir, "auth.json", "password")));
             await Synced(app);
         }
         finally
@@ -108,8 +105,8 @@ public class ConnectJobTests
         od.ApiKey = " od-customer-key ";
         await Press(od, () => app.Step == "sync");
 
-        Assert.Equal("od-customer-key", At(app, "auth.json", "openDental.customerKey"));
-        Assert.Equal("opendental", At(app, "config.json", "connector"));
+        Assert.Equal("od-customer-key", JsonAt(app.ConfigDir, "auth.json", "openDental.customerKey"));
+        Assert.Equal("opendental", JsonAt(app.ConfigDir, "config.json", "connector"));
         Assert.Equal("", od.ApiKey);
         await Synced(app);
     }
@@ -128,7 +125,7 @@ public class ConnectJobTests
 
         await Press(dx, () => app.Step == "sync");
 
-        Assert.Equal("dentrix", At(app, "config.json", "connector"));
+        Assert.Equal("dentrix", JsonAt(app.ConfigDir, "config.json", "connector"));
         await Synced(app);
     }
 
@@ -145,9 +142,9 @@ public class ConnectJobTests
         ascend.LocationId = " loc-12 ";
         await Press(ascend, () => app.Step == "sync");
 
-        Assert.Equal(("org-4471", "loc-12", "ascend-key"), (At(app, "auth.json", "dentrixAscend.organizationId"),
-            At(app, "auth.json", "dentrixAscend.locationId"), At(app, "auth.json", "dentrixAscend.apiKey")));
-        Assert.Equal("dentrix-ascend", At(app, "config.json", "connector"));
+        Assert.Equal(("org-4471", "loc-12", "ascend-key"), (JsonAt(app.ConfigDir, "auth.json", "dentrixAscend.organizationId"),
+            JsonAt(app.ConfigDir, "auth.json", "dentrixAscend.locationId"), JsonAt(app.ConfigDir, "auth.json", "dentrixAscend.apiKey")));
+        Assert.Equal("dentrix-ascend", JsonAt(app.ConfigDir, "config.json", "connector"));
         Assert.Equal("", ascend.ApiKey);
         await Synced(app);
     }

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using TalroVia.Onboard.App;
 using TalroVia.Onboard.App.ViewModels;
 using TalroVia.Onboard.Core.Backend;
@@ -70,8 +69,7 @@ public class OnboardingJobTests
         var state = new OnboardStateStore().Load()!;
         Assert.True(state.IsActivated);
         Assert.Equal("Bright Smile Dental", state.PracticeName);
-        var config = JsonNode.Parse(File.ReadAllText(Path.Combine(app.ConfigDir, "config.json")))!;
-        Assert.Equal(server.BaseUrl, (string?)config["apiUrl"]);
+        Assert.Equal(server.BaseUrl, TestEnvironment.JsonAt(app.ConfigDir, "config.json", "apiUrl"));
         await Until(() => app.Supervisor.Status != SyncStatus.NotRunning);
     }
 

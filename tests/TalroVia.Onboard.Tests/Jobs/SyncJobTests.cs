@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using TalroVia.Onboard.App.Mvvm;
 using TalroVia.Onboard.App.ViewModels;
 using TalroVia.Onboard.Core.Diagnostics;
@@ -11,6 +10,7 @@ using TalroVia.Onboard.Core.Sync;
 using TalroVia.Onboard.Core.Util;
 using Xunit;
 using static TalroVia.Onboard.Tests.AppHarness;
+using static TalroVia.Onboard.Tests.TestEnvironment;
 
 namespace TalroVia.Onboard.Tests.Jobs;
 
@@ -39,9 +39,6 @@ public class SyncJobTests
         command.Execute(null);
         return Until(() => command.CanExecute(null));
     }
-
-    private static JsonNode Read(AppHarness app, string file) =>
-        JsonNode.Parse(File.ReadAllText(Path.Combine(app.ConfigDir, file)))!;
 
     [Fact]
     public async Task Job13_dashboard_follows_the_agent_to_a_finished_sync_and_sync_now_runs_another()
@@ -91,9 +88,8 @@ public class SyncJobTests
         sync.DbPasswordTouched = true;
         sync.SaveDbCommand.Execute(null);
         Assert.Equal("Database settings saved.", sync.StatusMessage);
-        var auth = Read(app, "auth.json");
-        Assert.Equal(("reader", "db-pw"), ((string?)auth["user"], (string?)auth["password"]));
-        Assert.Equal(db.Dsn, (string?)Read(app, "connection.json")["dsn"]);
+        Assert.Equal(("reader", "db-pw"), (JsonAt(app.ConfigDir, "auth.json", "user"), JsonAt(app.ConfigDir, "auth.json", "password")));
+        Assert.Equal(db.Dsn, JsonAt(app.ConfigDir, "connection.json", "dsn"));
     }
 
     [Fact]
@@ -109,7 +105,7 @@ public class SyncJobTests
         sync.VynePassword = "vyne-pw";
         sync.SaveVyneCommand.Execute(null);
         Assert.Equal("Saved. Verifying your Vyne login…", sync.StatusMessage);
-        Assert.Equal("front desk", (string?)Read(app, "auth.json")["vynePortal"]?["username"]);
+        Assert.Equal("front desk", JsonAt(app.ConfigDir, "auth.json", "vynePortal.username"));
         await Until(() => sync.VyneBadgeText == "Connected");
         Assert.Equal("Vyne connected", sync.VyneStatusText);
 
@@ -117,7 +113,7 @@ public class SyncJobTests
         Assert.Equal("Testing your Vyne login — this can take a moment.", sync.StatusMessage);
 
         sync.RemoveVyneCommand.Execute(null);
-        Assert.Null(Read(app, "auth.json")["vynePortal"]);
+        Assert.Null(JsonAt(app.ConfigDir, "auth.json", "vynePortal"));
         await Until(() => sync.VyneBadgeText == "Not connected");
     }
 
@@ -133,7 +129,7 @@ public class SyncJobTests
         sync.SyncIntervalText = "15";
         sync.SaveIntervalCommand.Execute(null);
         Assert.Equal("Sync frequency saved. Every 15 min.", sync.StatusMessage);
-        Assert.Equal(15, (int?)Read(app, "config.json")["syncIntervalMin"]);
+        Assert.Equal("15", JsonAt(app.ConfigDir, "config.json", "syncIntervalMin"));
 
         // ReportDiagnosticsCommand's call, with the saved state's token and API URL.
         await Until(() => sync.Status == SyncStatus.NeedsManual);
@@ -178,7 +174,7 @@ public class SyncJobTests
         await Click(sync.CheckUpdatesCommand);
         Assert.Equal("Updated to the latest version.", sync.StatusMessage);
         Assert.Equal("1.1.0", app.Paths.Version);
-        Assert.Equal(server.BaseUrl, (string?)Read(app, "config.json")["apiUrl"]);
+        Assert.Equal(server.BaseUrl, JsonAt(app.ConfigDir, "config.json", "apiUrl"));
         await Until(() => app.Supervisor.PayloadVersion == "1.1.0");
 
         Manifest(sha, new { version = "99.0.0", url = server.BaseUrl + "/downloads/setup.exe", sha256 = Hashing.Sha256Hex("other") });
@@ -257,7 +253,7 @@ public class SyncJobTests
 
         await Until(() => sync.Status == SyncStatus.Synced);
         Assert.Equal(1, failures);
-        Assert.Equal(db.Dsn, (string?)Read(app, "connection.json")["dsn"]);
-        Assert.Equal("db-pw", (string?)Read(app, "auth.json")["password"]);
+        Assert.Equal(db.Dsn, JsonAt(app.ConfigDir, "connection.json", "dsn"));
+        Assert.Equal("db-pw", JsonAt(app.ConfigDir, "auth.json", "password"));
     }
 }
