@@ -9,12 +9,12 @@ namespace TalroVia.Onboard.Core.Provisioning;
 public static class ExistingAgentConfig
 {
     /// <summary>
-    /// The current config folder's connection when it holds one, else the first old install
-    /// folder (TalroVia or telriria) with a saved connection; null when there is none.
+    /// The current config folder's connection when it holds one with its saved password, else the
+    /// first old install folder (TalroVia or telriria) that does; null when there is none.
     /// </summary>
     public static ExistingConfig? Find(string? configDir)
     {
-        if (!string.IsNullOrEmpty(configDir) && Read(configDir) is { } current) return current;
+        if (!string.IsNullOrEmpty(configDir) && Read(configDir) is { DbPassword: not null } current) return current;
 
         var bases = new[]
         {
@@ -27,7 +27,7 @@ public static class ExistingAgentConfig
             .SelectMany(b => new[] { "TalroVia", "telriria" }.Select(n => Path.Combine(b, n)))
             .SelectMany(f => new[] { f, Path.Combine(f, "Agent") })
             .Select(FromFolder)
-            .FirstOrDefault(c => c is not null);
+            .FirstOrDefault(c => c?.DbPassword is not null);
     }
 
     /// <summary>The connection saved in folder/config, or null when absent or unreadable.</summary>

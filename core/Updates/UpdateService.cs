@@ -28,7 +28,8 @@ public sealed class UpdateService(HttpClient http, AgentPaths paths, IOnboardLog
 
     /// <summary>
     /// Downloads and verifies the agent, then pauses it, unpacks the new files over its folder
-    /// (never its config) and starts it again. A wrong hash throws before anything changes.
+    /// (never its config) and starts it again if it was running. A wrong hash throws before
+    /// anything changes.
     /// </summary>
     public async Task ApplyAgentUpdateAsync(UpdateItem item, AgentSupervisor supervisor)
     {
@@ -36,6 +37,7 @@ public sealed class UpdateService(HttpClient http, AgentPaths paths, IOnboardLog
         if (!string.Equals(Hashing.Sha256Hex(bytes), item.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("The agent download does not match its checksum.");
 
+        var wasRunning = supervisor.Status != SyncStatus.NotRunning;
         supervisor.BeginUpdate("Updating the sync engine. Syncing is paused for a moment.");
         try
         {
@@ -54,7 +56,7 @@ public sealed class UpdateService(HttpClient http, AgentPaths paths, IOnboardLog
         finally
         {
             supervisor.EndUpdate();
-            supervisor.Start();
+            if (wasRunning) supervisor.Start();
         }
     }
 

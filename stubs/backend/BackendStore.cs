@@ -37,9 +37,9 @@ public sealed class BackendStore
 
     public sealed record Session(string SessionId, string UploadId, string Code);
 
-    /// <summary>The data file: accounts (email, password, practiceName) and issued codes.</summary>
+    /// <summary>The data file: accounts (email, password, practiceName, databaseMismatch) and issued codes.</summary>
     private sealed record Seed(List<SeedAccount>? Accounts, List<IssuedCode>? Codes);
-    private sealed record SeedAccount(string Email, string Password, string PracticeName);
+    private sealed record SeedAccount(string Email, string Password, string PracticeName, bool DatabaseMismatch);
 
     public List<Practice> Practices { get; } = new();
     /// <summary>Issued codes by their normalized form (letters and digits, upper case).</summary>
@@ -58,7 +58,7 @@ public sealed class BackendStore
         if (dataFile is null) return store;
         var seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(dataFile), new JsonSerializerOptions(JsonSerializerDefaults.Web));
         foreach (var a in seed?.Accounts ?? new())
-            store.Practices.Add(new Practice { Name = a.PracticeName, OwnerEmail = a.Email, Password = a.Password });
+            store.Practices.Add(new Practice { Name = a.PracticeName, OwnerEmail = a.Email, Password = a.Password, DatabaseMismatch = a.DatabaseMismatch });
         foreach (var c in seed?.Codes ?? new())
             store.Codes[Normalize(c.Code)] = c;
         return store;

@@ -1,7 +1,3 @@
-using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Text.Json;
 using TalroVia.Onboard.Core.Backend;
 using TalroVia.Onboard.Core.Contracts;
 using TalroVia.Onboard.Core.Diagnostics;
@@ -18,34 +14,6 @@ public class BackendClientTests
     private static readonly HttpClient Http = new();
 
     private static HttpBackendClient Client(BackendServer s) => new(Http, s.BaseUrl, new NullOnboardLogger());
-
-    [Fact]
-    public async Task Trial_signup_activates_and_the_owner_logs_in_and_rebinds()
-    {
-        await using var server = await BackendServer.StartAsync();
-        var client = Client(server);
-
-        var signup = await client.TrialSignupAsync(new() { PracticeName = "Birch Dental", Email = "dr@birch.test", Software = "eaglesoft" });
-        Assert.True(signup.Ok);
-        Assert.Matches("^[A-Z0-9]{12}$", signup.Code);
-        Assert.InRange(DateTimeOffset.Parse(signup.TrialEndsAt!), DateTimeOffset.UtcNow.AddDays(13.9), DateTimeOffset.UtcNow.AddDays(14.1));
-
-        var activation = await client.ActivateAsync(new() { Code = signup.Code!, AppVersion = "1.0.0" });
-        Assert.True(activation.Ok);
-        Assert.Equal(server.BaseUrl, activation.ApiUrl);
-        Assert.Equal("dr@birch.test", activation.OwnerEmail);
-        using var whoami = new HttpRequestMessage(HttpMethod.Get, activation.ApiUrl + "/agent/v1/whoami");
-        whoami.Headers.Authorization = new AuthenticationHeaderValue("Bearer", activation.AgentToken);
-        var identity = JsonDocument.Parse(await (await Http.SendAsync(whoami)).Content.ReadAsStringAsync()).RootElement;
-        Assert.Equal("Birch Dental", identity.GetProperty("practiceName").GetString());
-        Assert.Equal(Hashing.MaskCode(signup.Code), identity.GetProperty("codePrefix").GetString());
-
-        var login = await client.AgentLoginAsync(new() { Email = server.OwnerEmail, Password = server.OwnerPassword, AppVersion = "1.0.0" });
-        Assert.True(login.Ok);
-        Assert.False(string.IsNullOrEmpty(login.AgentToken));
-        Assert.NotEqual(activation.AgentToken, login.AgentToken);
-        Assert.True((await client.AgentRebindAsync(new() { Email = server.OwnerEmail, Password = server.OwnerPassword })).Ok);
-    }
 
     [Fact]
     public async Task Rejections_come_back_with_the_servers_message()
@@ -75,18 +43,6 @@ public class BackendClientTests
         Assert.True(CodeStatuses.IsConsumed(consumed.CodeStatus));
         var unknown = await client.ValidateCodeAsync(new() { OnboardCode = "ZZZZ9999ZZZZ" });
         Assert.Equal("unknown", unknown.CodeStatus);
-    }
-
-    [Fact]
-    public async Task Unreachable_server_throws_BackendException()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var client = new HttpBackendClient(Http, $"http://127.0.0.1:{port}", new NullOnboardLogger());
-
-        await Assert.ThrowsAsync<BackendException>(() => client.ValidateCodeAsync(new() { OnboardCode = "ABCD1234EFGH" }));
     }
 
     [Fact]

@@ -47,8 +47,14 @@ public class ConnectJobTests
             Assert.False(db.UseExistingCommand.CanExecute(null));
             Assert.True(db.BrowseCommand.CanExecute(null));
 
-            // An old install left its setup where the step looks; the Eaglesoft DSN is on this computer now.
+            // The Eaglesoft DSN is here now: the start writes it without a password, which is no previous setup.
             using var odbc = new OdbcTestDatabase();
+            Connect<ConnectDbViewModel>(app, "eaglesoft", "connect-db");
+            Assert.Equal("Eaglesoft Test", JsonAt(app.ConfigDir, "connection.json", "dsn"));
+            await db.OnEnterAsync();
+            Assert.False(db.HasExisting);
+
+            // An old install left its setup, with its password, where the step looks.
             OldSetup(oldInstall, "old-secret");
             app.Wizard.GoToKey("connect-db");
             await db.OnEnterAsync();

@@ -7,6 +7,7 @@ using TalroVia.Onboard.Core.Logging;
 using TalroVia.Onboard.Core.Models;
 using TalroVia.Onboard.Core.State;
 using TalroVia.Onboard.Core.Sync;
+using TalroVia.Onboard.Core.Updates;
 using TalroVia.Onboard.Core.Util;
 using Xunit;
 using static TalroVia.Onboard.Tests.AppHarness;
@@ -186,6 +187,11 @@ public class SyncJobTests
         Manifest(sha);
         await Click(sync.CheckUpdatesCommand);
         Assert.Equal((CheckStatus.Success, "You're on the latest version."), (sync.StatusKind, sync.StatusMessage));
+
+        // The App's timed check applies a newer agent after Sign out: the stopped agent stays stopped.
+        sync.SignOutCommand.Execute(null);
+        await app.Ctx.Updates!.ApplyAgentUpdateAsync(new UpdateItem { Url = server.BaseUrl + "/downloads/agent.zip", Sha256 = sha }, app.Supervisor);
+        Assert.Equal(SyncStatus.NotRunning, app.Supervisor.Status);
     }
 
     [Fact]
