@@ -35,6 +35,7 @@ namespace TalroVia.Onboard.App
         private AgentSupervisor? _supervisor;
         private UpdateService? _updates;
         private System.Windows.Threading.DispatcherTimer? _updateTimer;
+        private bool _updateCheckRunning;
         private IOnboardLogger? _logger;
         private AppConfig? _cfg;
 
@@ -233,8 +234,8 @@ namespace TalroVia.Onboard.App
 
             if (!cfg.Mock)
             {
-                // One check runs right away, then one every 15 minutes on the UI dispatcher. Each
-                // tick starts its own independent check.
+                // One check runs right away, then one every 15 minutes on the UI dispatcher. A tick
+                // that comes while a check is still running is skipped.
                 _ = RunUpdateCheckAsync();
                 _updateTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(15) };
                 _updateTimer.Tick += (_, _) => _ = RunUpdateCheckAsync();
@@ -390,9 +391,11 @@ namespace TalroVia.Onboard.App
 
         private async Task RunUpdateCheckAsync()
         {
-            // Mock runs and runs where the services are not yet set up never update.
-            if (_updates is null || _supervisor is null || _mock) return;
+            // Mock runs and runs where the services are not yet set up never update, and a check
+            // that is still running is not started again.
+            if (_updates is null || _supervisor is null || _mock || _updateCheckRunning) return;
 
+            _updateCheckRunning = true;
             try
             {
                 var plan = await _updates.CheckAsync();
@@ -430,6 +433,10 @@ namespace TalroVia.Onboard.App
             catch (Exception ex)
             {
                 _logger?.Warn("update_failed", ex.GetType().Name);
+            }
+            finally
+            {
+                _updateCheckRunning = false;
             }
         }
 

@@ -322,7 +322,7 @@ public sealed class OnboardViewModel : StepViewModelBase
             Ctx.Logger.Info("session_complete_requested");
             Ctx.Logger.Info("onboard_completed");
 
-            // Cleanup only runs on success; a failure anywhere above leaves the package in place.
+            // The package is removed here on success and in the catch below on a failure.
             Ctx.Packager.Cleanup(pkg);
             EndPhase(3, 1.0);
 
@@ -334,6 +334,7 @@ public sealed class OnboardViewModel : StepViewModelBase
         }
         catch (Exception ex)
         {
+            if (Ctx.Session.Package is { } built) Ctx.Packager.Cleanup(built);
             IsBusy = false;
             HandleError(ex);
         }

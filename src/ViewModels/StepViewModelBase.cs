@@ -123,6 +123,7 @@ public abstract class StepViewModelBase : ObservableObject
         OnPropertyChanged(nameof(PrimaryButtonText));
         OnPropertyChanged(nameof(ShowPrimary));
         OnPropertyChanged(nameof(ShowBack));
+        OnPropertyChanged(nameof(ShowFooter));
         RefreshCommands();
     }
 

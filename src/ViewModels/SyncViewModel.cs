@@ -384,10 +384,11 @@ public sealed class SyncViewModel : StepViewModelBase
 
     private void RemoveVyneLogin()
     {
-        // Writing empty credentials removes the login. A write failure is ignored, and the UI is
-        // still reset and a sync started so the state shown follows the supervisor.
+        // Writing empty credentials removes the login. On a write failure the login stays and an
+        // error is shown; otherwise the UI is reset and a sync started so the state shown follows
+        // the supervisor.
         try { new AgentConfigWriter(Ctx.Logger).WriteVyneCreds("", "", Ctx.AgentConfigDir); }
-        catch { }
+        catch { SetStatus(CheckStatus.Error, "Could not remove the Vyne login. Please try again."); return; }
         VyneUsername = "";
         VynePassword = "";
         ClearVynePasswordRequested?.Invoke();
@@ -686,11 +687,11 @@ public sealed class SyncViewModel : StepViewModelBase
 
     /// <summary>
     /// Resolve the DSN and dbisqlc path off the UI thread and cache the result. Existing
-    /// values are kept. Detection runs at most once per view model instance.
+    /// values are kept. Detection runs at most once per settings visit.
     /// </summary>
     private async Task DetectDbIfNeededAsync()
     {
-        // Detection runs at most once per instance, even if it finds nothing. Fields already
+        // Detection runs at most once per visit, even if it finds nothing. Fields already
         // loaded from connection.json are never overwritten.
         if (_dbDetectStarted) return;
         var needDsn = string.IsNullOrWhiteSpace(_dbDsn);
@@ -722,10 +723,11 @@ public sealed class SyncViewModel : StepViewModelBase
     private void LoadDbConnection()
     {
         // Reset to defaults before reading, so values from an earlier settings visit don't carry
-        // over when the files lack them.
+        // over when the files lack them; detection then runs again for what they lack.
         _dbUser = "dba";
         _dbDsn = null;
         _dbisqlcPath = null;
+        _dbDetectStarted = false;
         try
         {
             var dir = Ctx.AgentConfigDir ?? "";
@@ -751,9 +753,9 @@ public sealed class SyncViewModel : StepViewModelBase
         {
             var writer = new AgentConfigWriter(Ctx.Logger);
             var passwordChanged = false;
-            // Nothing is written without a resolved DSN, yet the box is still cleared and a
-            // success message shown. An empty password keeps the saved credentials by passing null
-            // user and password.
+            // Nothing can be written without a resolved DSN, so the typed password stays in the
+            // box and an error is shown. An empty password keeps the saved credentials by passing
+            // null user and password.
             if (!string.IsNullOrWhiteSpace(_dbDsn))
             {
                 if (DbPasswordTouched && !string.IsNullOrEmpty(DbPassword))
@@ -766,6 +768,11 @@ public sealed class SyncViewModel : StepViewModelBase
                 {
                     writer.WriteConnection(_dbDsn, _dbisqlcPath, null, null, Ctx.AgentConfigDir);
                 }
+            }
+            else
+            {
+                SetStatus(CheckStatus.Error, "We couldn't find the Eaglesoft database connection on this computer, so nothing was saved.");
+                return;
             }
             // The password is cleared after saving, so it never lingers in the view model. The
             // view clears its own box through the event.
@@ -813,7 +820,7 @@ public sealed class SyncViewModel : StepViewModelBase
         if (!string.IsNullOrEmpty(VynePassword))
         {
             try { new AgentConfigWriter(Ctx.Logger).WriteVyneCreds(VyneUsername, VynePassword, Ctx.AgentConfigDir); }
-            catch (Exception) { }
+            catch (Exception) { SetStatus(CheckStatus.Error, "Could not save. Please try again."); return; }
             VynePassword = "";
             ClearVynePasswordRequested?.Invoke();
             if (!string.IsNullOrWhiteSpace(VyneUsername)) HasSavedVyneLogin = true;

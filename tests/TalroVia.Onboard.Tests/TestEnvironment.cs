@@ -17,6 +17,8 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Path.Combine(Root, "local"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
         Environment.SetEnvironmentVariable("HOME", Root);
+        // An agent started before OdbcTestDatabase writes its DSN still finds it there.
+        Environment.SetEnvironmentVariable("ODBCINI", OdbcTestDatabase.IniPath);
     }
 
     /// <summary>A fresh empty folder under the test root.</summary>

@@ -66,18 +66,27 @@ public class SyncJobTests
     public async Task Job14_settings_database_tests_and_saves_the_login_and_an_empty_password_keeps_it()
     {
         await using var server = await BackendServer.StartAsync();
-        using var db = new OdbcTestDatabase();
         using var app = Start(server.BaseUrl);
         var sync = await SignIn(app, server);
         await Until(() => sync.Status == SyncStatus.NeedsManual);
         Assert.Equal(("Finish connecting your software", "Needs password"), (sync.StatusHeadline, sync.DbBadgeText));
 
+        // No data source yet: nothing is saved and the typed password stays.
+        sync.Section = SyncSection.Settings;
+        sync.DbPassword = "db-pw";
+        sync.DbPasswordTouched = true;
+        sync.SaveDbCommand.Execute(null);
+        Assert.Equal((CheckStatus.Error, "db-pw"), (sync.StatusKind, sync.DbPassword));
+
+        // The next visit detects the data source that appeared since.
+        using var db = new OdbcTestDatabase();
+        sync.Section = SyncSection.Status;
         sync.Section = SyncSection.Settings;
         sync.DbUsername = "reader";
         sync.DbPassword = "db-pw";
         sync.DbPasswordTouched = true;
-        await Click(sync.TestDbConnectionCommand);
-        Assert.Equal((CheckStatus.Success, "Connected"), (sync.StatusKind, sync.DbBadgeText));
+        await Until(() => { if (sync.DbBadgeText != "Connected") sync.TestDbConnectionCommand.Execute(null); return sync.DbBadgeText == "Connected"; });
+        Assert.Equal(CheckStatus.Success, sync.StatusKind);
 
         sync.SaveDbCommand.Execute(null);
         Assert.Equal("Saved. Connecting to your Eaglesoft database…", sync.StatusMessage);
