@@ -48,11 +48,8 @@ internal sealed class OdbcTestDatabase : IDisposable
     /// <summary>Removes the DSN, so the machine has no data source at all; the file stays until the test root goes.</summary>
     public void Dispose() => File.Delete(IniPath);
 
-    private static void SetOdbcIni(string path)
-    {
-        Environment.SetEnvironmentVariable("ODBCINI", path);
-        setenv("ODBCINI", path, 1);
-    }
+    // TestEnvironment sets ODBCINI for .NET and child processes; unixODBC in this process reads the C environment.
+    private static void SetOdbcIni(string path) => setenv("ODBCINI", path, 1);
 
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
