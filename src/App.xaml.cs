@@ -123,7 +123,7 @@ namespace TalroVia.Onboard.App
             };
 
             // Wizard steps in order.
-            var firstScreen = new StepViewModelBase[]
+            var steps = new StepViewModelBase[]
             {
                 new TrialSignupViewModel(ctx),
                 new ConfirmViewModel(ctx),
@@ -139,7 +139,7 @@ namespace TalroVia.Onboard.App
                 new ConnectDentrixAscendViewModel(ctx),
             };
 
-            var wizard = new WizardViewModel(firstScreen, cfg.AppVersion);
+            var wizard = new WizardViewModel(steps, cfg.AppVersion);
             nav.Attach(wizard);
 
             // Writes the agent's base config and the PMS connection config before a start.
@@ -367,7 +367,7 @@ namespace TalroVia.Onboard.App
                         {
                             // MainWindow may still be null early in startup; the null-conditional
                             // then skips the show.
-                            Dispatcher.BeginInvoke((Action)(() => (MainWindow as MainWindow)?.ShowFromTrayPublic()));
+                            Dispatcher.BeginInvoke((Action)(() => (MainWindow as MainWindow)?.ShowFromTray()));
                         }
                         catch (Exception)
                         {

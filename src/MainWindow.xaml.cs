@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         var menu = new System.Windows.Forms.ContextMenuStrip();
-        menu.Items.Add("Open", null, (_, _) => ShowFromTrayPublic());
+        menu.Items.Add("Open", null, (_, _) => ShowFromTray());
         menu.Items.Add("Check for updates", null, (_, _) => UpdateCheckRequested?.Invoke());
         menu.Items.Add("Quit", null, (_, _) => ForceQuit());
         _tray = new System.Windows.Forms.NotifyIcon
@@ -31,7 +31,7 @@ public partial class MainWindow : Window
             ContextMenuStrip = menu,
             Visible = true,
         };
-        _tray.DoubleClick += (_, _) => ShowFromTrayPublic();
+        _tray.DoubleClick += (_, _) => ShowFromTray();
         DataContextChanged += OnDataContextChanged;
     }
 
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         Topmost = false;
     }
 
-    public void ShowFromTrayPublic()
+    public void ShowFromTray()
     {
         Show();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
