@@ -367,7 +367,7 @@ namespace TalroVia.Onboard.App
                         {
                             // MainWindow may still be null early in startup; the null-conditional
                             // then skips the show.
-                            Dispatcher.BeginInvoke((Action)(() => (MainWindow as MainWindow)?.ShowFromTray()));
+                            Dispatcher.BeginInvoke(() => (MainWindow as MainWindow)?.ShowFromTray());
                         }
                         catch (Exception)
                         {
@@ -587,13 +587,13 @@ namespace TalroVia.Onboard.App
         {
             // Queued onto the UI thread. The hard exit below runs whether or not this callback
             // completes.
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 try { _updateTimer?.Stop(); } catch (Exception) { }
                 try { _supervisor?.Shutdown(); } catch (Exception) { }
                 try { (MainWindow as MainWindow)?.AllowCloseForUpdate(); } catch (Exception) { }
                 try { Shutdown(); } catch (Exception) { }
-            }));
+            });
 
             _ = Task.Run(async () =>
             {

@@ -62,10 +62,9 @@ public sealed class StartViewModel : StepViewModelBase
         get => _code;
         set
         {
-            var f = FormatCode(value);
             // Returns early when formatting gives back the same text. This keeps slot rebuilds and
             // auto-confirm from running again on edits that only change separators or case.
-            if (!SetField(ref _code, f)) return;
+            if (!SetField(ref _code, FormatCode(value))) return;
             RebuildSlots();
             OnPropertyChanged(nameof(IsCodeComplete));
             RefreshCommands();

@@ -581,7 +581,7 @@ public sealed class SyncViewModel : StepViewModelBase
             if (!resp.IsSuccessStatusCode) return;
 
             var json = await resp.Content.ReadAsStringAsync();
-            var obj = JsonNode.Parse(json) as System.Text.Json.Nodes.JsonObject;
+            var obj = JsonNode.Parse(json) as JsonObject;
             if (obj is null) return;
 
             var name = obj["practiceName"]?.ToString();
@@ -604,7 +604,7 @@ public sealed class SyncViewModel : StepViewModelBase
             // The continuation may resume off the UI thread, so the repaint is marshalled to the
             // dispatcher when needed.
             if (dispatcher is null || dispatcher.CheckAccess()) RepaintIdentity();
-            else dispatcher.BeginInvoke((Action)RepaintIdentity);
+            else dispatcher.BeginInvoke(RepaintIdentity);
         }
         catch (Exception)
         {
@@ -618,7 +618,7 @@ public sealed class SyncViewModel : StepViewModelBase
         // UI thread.
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         if (dispatcher is null || dispatcher.CheckAccess()) RaiseAll();
-        else dispatcher.BeginInvoke((Action)RaiseAll);
+        else dispatcher.BeginInvoke(RaiseAll);
     }
 
     private void RaiseAll()
