@@ -9,7 +9,7 @@ using TalroVia.Onboard.Core.Models;
 namespace TalroVia.Onboard.App.ViewModels;
 
 /// <summary>
-/// Step 6 - connection confirmed. The TalroVia Sync service keeps the account
+/// Connection confirmed. The TalroVia Sync service keeps the account
 /// connected and the dashboard fills in hands-free, so there is no manual upload
 /// here. The receipt is saved from session data.
 /// </summary>

@@ -12,7 +12,7 @@ using TalroVia.Onboard.Core.Models;
 namespace TalroVia.Onboard.App.ViewModels;
 
 /// <summary>
-/// Steps 4-5 (combined) - run diagnostics, collect the schema, build the package,
+/// Scan step: run diagnostics, collect the schema, build the package,
 /// and upload it, one phase at a time.
 /// </summary>
 public sealed class OnboardViewModel : StepViewModelBase
