@@ -48,9 +48,7 @@ public partial class MainWindow : Window
 
     public void BringToForeground()
     {
-        Show();
-        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
-        Activate();
+        ShowFromTray();
         // A brief Topmost flip lifts the window above others without keeping it pinned there.
         Topmost = true;
         Topmost = false;
